@@ -39,7 +39,7 @@ internal sealed class PlayerWindow : Form
             CoreWebView2 core = view.CoreWebView2;
             core.Settings.AreDevToolsEnabled = false;
             core.Settings.AreDefaultContextMenusEnabled = false;
-            core.AddWebResourceRequestedFilter("http://dortatia.invalid/*", CoreWebView2WebResourceContext.All);
+            core.AddWebResourceRequestedFilter(Home + "*", CoreWebView2WebResourceContext.All);
             core.WebResourceRequested += ServeLocalContent;
             core.NavigationStarting += (object? s, CoreWebView2NavigationStartingEventArgs e) =>
             {
