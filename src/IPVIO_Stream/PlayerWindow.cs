@@ -77,9 +77,9 @@ internal sealed class PlayerWindow : Form
         }
     }
 
-    void ServeLocalContent(object? sender, CoreWebView2WebResourceRequestedEventArgs request)
+    void ServeLocalContent(object? sender, CoreWebView2WebResourceRequestedEventArgs args)
     {
-        string requestPath = new Uri(request.Request.Uri).AbsolutePath;
+        string requestPath = new Uri(args.Request.Uri).AbsolutePath;
         string file = requestPath is "/" or AssetPrefix ? "index.html"
             : requestPath == "/ui-scale.js" ? "ui-scale.js"
             : requestPath.StartsWith(AssetPrefix, StringComparison.Ordinal)
@@ -89,14 +89,14 @@ internal sealed class PlayerWindow : Form
         if (file.Length == 0 || file.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0
             || file.EndsWith(".", StringComparison.Ordinal))
         {
-            request.Response = environment.CreateWebResourceResponse(null, 404, "Not Found", "Cache-Control: no-store");
+            args.Response = environment.CreateWebResourceResponse(null, 404, "Not Found", "Cache-Control: no-store");
             return;
         }
 
         string path = Path.Combine(assets, file);
         if (!File.Exists(path))
         {
-            request.Response = environment.CreateWebResourceResponse(null, 404, "Not Found", "Cache-Control: no-store");
+            args.Response = environment.CreateWebResourceResponse(null, 404, "Not Found", "Cache-Control: no-store");
             return;
         }
 
@@ -111,7 +111,7 @@ internal sealed class PlayerWindow : Form
             ".zip" => "application/zip",
             _ => "application/octet-stream"
         };
-        request.Response = environment.CreateWebResourceResponse(
+        args.Response = environment.CreateWebResourceResponse(
             File.OpenRead(path),
             200,
             "OK",
